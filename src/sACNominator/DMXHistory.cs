@@ -1,0 +1,49 @@
+using System;
+
+namespace sACNominator
+{
+    /// <summary>
+    /// Fixed-size ring of channel values; HistoryFirstIndex marks the oldest entry, so readers walk
+    /// from it round to the end of the array and back.
+    /// </summary>
+    public class DMXHistory
+    {
+        #region constants
+        public const UInt32 FORMULA_HISTORY_SIZE = 1920;
+        #endregion
+
+        #region members
+        byte[] m_history = new byte[FORMULA_HISTORY_SIZE];
+        int m_historyFirstIndex = 0;
+        #endregion
+
+        #region methods
+        public void addValueToHistory(byte value)
+        {
+            // Writes to the slot just before the oldest, which is the slot the next entry
+            // replaces, then moves the start on by one. For example, with start 0 the value goes
+            // to 1919 and the start becomes 1.
+            int firstHistoryIndex = (m_historyFirstIndex + m_history.Length - 1) % m_history.Length;
+            m_history[firstHistoryIndex] = value;
+            m_historyFirstIndex = (m_historyFirstIndex + 1) % m_history.Length;
+        }
+
+        public void clear()
+        {
+            // Resets values only; HistoryFirstIndex stays where it was, so later writes continue
+            // around the ring.
+            for (int i = 0; i < m_history.Length; i++)
+            {
+                m_history[i] = 0;
+            }
+        }
+        #endregion
+
+        #region accessors
+        public int Minimum { get { return 0; } }
+        public int Maximum { get { return 255; } }
+        public byte[] History { get { return m_history; } }
+        public int HistoryFirstIndex { get { return m_historyFirstIndex; } }
+        #endregion
+    }
+}
