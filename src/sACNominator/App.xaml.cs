@@ -3,10 +3,6 @@ using System.Windows;
 
 using sACNominator;
 using sACNominator.Controls;
-using sACPacketDistributor;
-using ViewModels;
-
-using static sACNominator.sACNAppData;
 
 namespace sACNominator
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using ACNServer;
+using static sACNominator.ACNServer;
 
 namespace sACNominator.Controls
 {

@@ -1,4 +1,4 @@
-using ACNServer;
+using static sACNominator.ACNServer;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using TELLATOR.Model;
 using sACNominator.ViewModels;
@@ -228,7 +228,7 @@ namespace sACNominator.Controls
         private void m_updateTimer_Tick(object sender, EventArgs e)
         {
             // Toggle merge mode based on HTP checkbox if available
-            MergeMode mode = (UniverseDetails != null && UniverseDetails.IsHtpSelected) ? MergeMode.HTP : MergeMode.LTP;
+            MergeMode mode = (UniverseDetails != null && UniverseDetails.IsHtpSelected) ? MergeMode.Htp : MergeMode.Ltp;
             m_server.CurrentMergeMode = mode;
             m_server.updateMergedUniverseStats();
             universeDMXDataControl.update(m_curUniverseStats);

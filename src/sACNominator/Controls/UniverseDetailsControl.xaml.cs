@@ -1,4 +1,4 @@
-using ACNServer;
+using static sACNominator.ACNServer;
 using sACNominator.ViewModels;
 using System.Windows.Controls;
 
