@@ -631,9 +631,9 @@ namespace sACNominator
                     this.Status.Error = new SubsystemStatus.Event(SubsystemStatus.EventClass.artnet, "Error initializing sACN server. Network adapter ip: " + this.CurNetworkAdapter.ip + ".", e);
                 }
 
-                // Any error recorded above, including ones from earlier calls that were not
-                // cleared, leaves no socket and stops the receive loop.
-                if (this.Status.HasErrors)
+                // A socket that did not bind leaves no socket and stops the receive loop. The
+                // errors above are posted to the status's thread, so HasErrors can lag behind.
+                if (this.m_socket?.Client.IsBound != true)
                 {
                     if (this.m_socket != null)
                     {
