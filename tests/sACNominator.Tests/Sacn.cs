@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using LE.Model;
@@ -53,15 +55,20 @@ static class Sacn
     }
 
     /// <summary>Starts a server on loopback and resends the packet until its source is detected.</summary>
-    public static ACNServer Start(byte[] first, int startingUniverse = 1)
+    public static ACNServer Start(byte[] first)
     {
-        var server = new ACNServer { StartingUniverse = startingUniverse };
+        var server = new ACNServer();
         var detected = false;
         server.ArtnetNodeDetected += _ => detected = true;
         server.start([Loopback]);
         Assert.True(WaitUntil(() => { Send(first); return detected; }), "no source detected");
         return server;
     }
+
+    public static NetworkAdapter Adapter(string ip, string mac) => new()
+    {
+        ip = ip, ipBytes = IPAddress.Parse(ip).GetAddressBytes(), mac = mac, name = mac, type = NetworkInterfaceType.Ethernet
+    };
 
     public static bool WaitUntil(Func<bool> condition, int timeoutMs = 5000)
     {
