@@ -20,10 +20,10 @@ namespace sACNominator
         #region methods
         public void addValueToHistory(byte value)
         {
-            // Writes to the slot just before the oldest, which is the slot the next entry
-            // replaces, then moves the start on by one. For example, with start 0 the value goes
-            // to 1919 and the start becomes 1.
-            int firstHistoryIndex = (m_historyFirstIndex + m_history.Length - 1) % m_history.Length;
+            // Overwrites the oldest slot, then moves the start on by one, so the new value sits
+            // just before the start. For example, with start 0 the value goes to 0 and the start
+            // becomes 1.
+            int firstHistoryIndex = m_historyFirstIndex;
             m_history[firstHistoryIndex] = value;
             m_historyFirstIndex = (m_historyFirstIndex + 1) % m_history.Length;
         }

@@ -95,6 +95,7 @@ public class ModelTests
         var length = history.History.Length;
         var fromFirst = Enumerable.Range(0, length).Select(i => history.History[(history.HistoryFirstIndex + i) % length]);
         Assert.Equal([1, 2, 3, 4, 5], fromFirst.Where(value => value != 0));
+        Assert.Equal(5, fromFirst.Last());
 
         history.clear();
         Assert.All(history.History, value => Assert.Equal(0, value));

@@ -98,10 +98,11 @@ namespace sACNominator.Controls
 			int height = (int)RenderSize.Height;
 			byte[] historyBytes = m_history.History;
 
-			int sampleLength = Math.Min(width, historyBytes.Length - 1 / ZoomOutLevel);
+			int sampleLength = Math.Min(width, (historyBytes.Length - 1) / ZoomOutLevel);
 			int sampleSkipSize = ZoomOutLevel;
-			// The start index is rounded down to a multiple of the skip size.
-			int i = (m_history.HistoryFirstIndex + historyBytes.Length - 1
+			// The samples end at the newest value, just before HistoryFirstIndex. The start index
+			// is rounded down to a multiple of the skip size.
+			int i = (m_history.HistoryFirstIndex + historyBytes.Length
 				- (sampleLength * sampleSkipSize))
 				/ sampleSkipSize * sampleSkipSize;
 
