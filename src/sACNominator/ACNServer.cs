@@ -278,8 +278,8 @@ namespace sACNominator
             }
 
             mergedStats.priority = highestPriority;
-            // No sender has ever delivered data for this slot; the flags set above are kept and no
-            // merge is done.
+            // No sender has delivered data for this slot in the last 4 s; the flags set above are
+            // kept and no merge is done.
             if (activeSourceCount == 0)
                 return;
 
@@ -820,7 +820,7 @@ namespace sACNominator
                 // Sync packets are only counted and remembered. They do not hold back or release
                 // DMX data.
                 this.m_lastACNSyncEndPoint = endPoint;
-                this.m_nbSyncPacketsReceived++;
+                Interlocked.Increment(ref this.m_nbSyncPacketsReceived);
                 this.m_lastSacnSyncPacket = syncPacket;
                 return;
             }
@@ -828,13 +828,14 @@ namespace sACNominator
 
         private void processDMXPacket(ParsedSacnPacket packet, IPEndPoint endPoint)
         {
-            // Packets for universes outside the window are dropped before any state changes.
-            var index = packet.Universe - this.m_startingUniverse;
-            if (index < 0 || index >= NB_MONITORED_UNIVERSES)
-                return;
-
 			lock (this.m_lockObject)
 			{
+				// Packets for universes outside the window are dropped before any state changes.
+				// The index is taken under the lock, so a window change resets after it.
+				var index = packet.Universe - this.m_startingUniverse;
+				if (index < 0 || index >= NB_MONITORED_UNIVERSES)
+					return;
+
 				this.m_inputSubnetsStats[index].counter++;
 
 				var inputStats = this.m_inputUniversesStats[index];
@@ -1058,9 +1059,9 @@ namespace sACNominator
 
         private static bool hasUniverseData(UniverseStats stats)
         {
-            // A timestamp of MinValue means no data has arrived. Activities are never reset, so a
-            // sender that went quiet keeps counting until it times out.
-            return stats != null && stats.timestampUtc != DateTime.MinValue;
+            // A timestamp of MinValue means no data has arrived. A universe that its sender has
+            // not refreshed for 4 s drops out, as a silent sender does.
+            return stats != null && stats.timestampUtc != DateTime.MinValue && stats.timestampUtc >= DateTime.UtcNow - SourceTimeout;
         }
 
         private void m_updateTimer_Tick(object sender, EventArgs e)
@@ -1122,10 +1123,9 @@ namespace sACNominator
                 }
             }
 
-            // These counters are written by the receive task without the lock. The flag means at
-            // least one sync packet arrived since the previous tick.
-            this.IsReceivedACNSync = this.m_nbSyncPacketsReceived > 0;
-            this.m_nbSyncPacketsReceived = 0;
+            // The receive task counts without the lock, so the count is read and reset in one
+            // step. The flag means at least one sync packet arrived since the previous tick.
+            this.IsReceivedACNSync = Interlocked.Exchange(ref this.m_nbSyncPacketsReceived, 0) > 0;
             this.m_updateStopWatch.Restart();
         }
 

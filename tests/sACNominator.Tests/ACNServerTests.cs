@@ -184,6 +184,14 @@ public class ACNServerTests
             Assert.Equal([50, 100, 0], merged.data.Take(3));
             Assert.Equal(CidB, merged.lastSenderNode.sourceId);
 
+            // C leaves universe 1 but goes on sending universe 2: after 4 s only A and B merge.
+            Assert.True(Sacn.WaitUntil(() =>
+            {
+                Sacn.Send(Sacn.Data(CidA, "A", 100, 1, 1, 10, 200, 0), Sacn.Data(CidB, "B", 100, 1, 1, 50, 100, 0), Sacn.Data(CidC, "C", 50, 1, 2, 1));
+                server.updateMergedUniverseStats();
+                return merged.activeSourceCount == 2;
+            }, 8000));
+
             var details = new UniverseDetailsViewModel { IsLtpSelected = true };
             Assert.False(details.IsHtpSelected);
             details.IsHtpSelected = true;
