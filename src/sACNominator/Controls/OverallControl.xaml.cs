@@ -59,7 +59,8 @@ namespace sACNominator.Controls
             m_server.MulticastEnabled = networkSelectorControl.MulticastEnabled;
 
 
-            universesControl.DataContext = NetworkSession;
+            // Bound rather than copied: the view model arrives after this constructor.
+            universesControl.SetBinding(DataContextProperty, nameof(MainViewModel.NetworkSession));
             universesControl.SelectedIndex = 0;
             universesControl.SelectionChange += UniversesControl_SelectionChange;
             universeDMXDataControl.SelectionChange += UniverseDMXDataControl_SelectionChange;
@@ -124,6 +125,7 @@ namespace sACNominator.Controls
         public void stop()
         {
             m_updateTimer.Stop();
+            m_slowUpdateTimer.Stop();
             m_server.stop();
         }
 
