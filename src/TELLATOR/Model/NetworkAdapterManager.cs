@@ -9,6 +9,7 @@ namespace TELLATOR.Model
 
         LE.Model.NetworkAdapter m_defaultNetworkAdapter;
         List<LE.Model.NetworkAdapter> m_adapters = new List<LE.Model.NetworkAdapter>();
+        readonly object m_lockObject = new object();
 
         public NetworkAdapterManager()
         {
@@ -32,14 +33,18 @@ namespace TELLATOR.Model
 
         public void scanForAdapters()
         {
-            collectNetworkInferfaceInformation();
-            // Collection always swaps in a fresh list, so the loopback entry is added once per
-            // scan and always sits at index 0.
-            m_adapters.Insert(0, m_defaultNetworkAdapter);
-            if (AdaptersChange != null)
+            // Network change events arrive on pool threads, so scans and copies take turns.
+            lock (m_lockObject)
             {
-                // Listeners receive the internal list itself, not a copy.
-                AdaptersChange(m_adapters);
+                collectNetworkInferfaceInformation();
+                // Collection always swaps in a fresh list, so the loopback entry is added once per
+                // scan and always sits at index 0.
+                m_adapters.Insert(0, m_defaultNetworkAdapter);
+                if (AdaptersChange != null)
+                {
+                    // Listeners receive the internal list itself, not a copy.
+                    AdaptersChange(m_adapters);
+                }
             }
         }
 
@@ -49,7 +54,10 @@ namespace TELLATOR.Model
             {
                 // Callers get a copy of the list, so changing it leaves this manager's list alone.
                 // The adapter objects are shared.
-                return new List<LE.Model.NetworkAdapter>(m_adapters);
+                lock (m_lockObject)
+                {
+                    return new List<LE.Model.NetworkAdapter>(m_adapters);
+                }
             }
         }
 

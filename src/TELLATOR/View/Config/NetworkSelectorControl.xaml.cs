@@ -92,6 +92,14 @@ namespace TELLATOR.View.Config
 
         private void NetworkSelectorControl_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
+            // The view model being replaced stops raising the host events.
+            if (e.OldValue is NetworkSessionViewModel oldViewModel)
+            {
+                oldViewModel.SelectedAdapterChanged -= ViewModel_SelectedAdapterChanged;
+                oldViewModel.StartingUniverseChanged -= ViewModel_StartingUniverseChanged;
+                oldViewModel.MulticastEnabledChanged -= ViewModel_MulticastEnabledChanged;
+            }
+
             if (!TryGetViewModel(out NetworkSessionViewModel? viewModel))
                 return;
 
