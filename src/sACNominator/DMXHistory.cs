@@ -23,8 +23,7 @@ namespace sACNominator
             // Overwrites the oldest slot, then moves the start on by one, so the new value sits
             // just before the start. For example, with start 0 the value goes to 0 and the start
             // becomes 1.
-            int firstHistoryIndex = m_historyFirstIndex;
-            m_history[firstHistoryIndex] = value;
+            m_history[m_historyFirstIndex] = value;
             m_historyFirstIndex = (m_historyFirstIndex + 1) % m_history.Length;
         }
 
