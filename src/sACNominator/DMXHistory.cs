@@ -9,11 +9,11 @@ namespace sACNominator
     public class DMXHistory
     {
         #region constants
-        public const UInt32 FORMULA_HISTORY_SIZE = 1920;
+        public const UInt32 HISTORY_SIZE = 1920;
         #endregion
 
         #region members
-        byte[] m_history = new byte[FORMULA_HISTORY_SIZE];
+        byte[] m_history = new byte[HISTORY_SIZE];
         int m_historyFirstIndex = 0;
         #endregion
 

@@ -26,12 +26,12 @@ namespace sACNominator.Controls
 					"History for Channel {0} (unavailable for merged view)", address + 1);
 				// An empty history replaces the previous channel's graph instead of leaving it
 				// shown.
-				historyControl.setFormula(new DMXHistory());
+				historyControl.setHistory(new DMXHistory());
 				return;
 			}
 
 			titleBox.Text = String.Format("History for Channel {0}", address + 1);
-			historyControl.setFormula(history);
+			historyControl.setHistory(history);
 		}
 
 		public void update()

@@ -40,7 +40,7 @@ namespace sACNominator.Controls
 			m_valuesPathGeometry.Figures.Add(m_valuesPathFigure);
 		}
 
-		public void setFormula(DMXHistory history)
+		public void setHistory(DMXHistory history)
 		{
 			// The same instance or null is ignored, so repeat calls keep the range and skip the
 			// redraw.
