@@ -36,7 +36,7 @@ namespace TELLATOR.Model
             // Network change events arrive on pool threads, so scans and copies take turns.
             lock (m_lockObject)
             {
-                collectNetworkInferfaceInformation();
+                collectNetworkInterfaceInformation();
                 // Collection always swaps in a fresh list, so the loopback entry is added once per
                 // scan and always sits at index 0.
                 m_adapters.Insert(0, m_defaultNetworkAdapter);
@@ -69,7 +69,7 @@ namespace TELLATOR.Model
             }
         }
 
-        void collectNetworkInferfaceInformation()
+        void collectNetworkInterfaceInformation()
         {
             List<LE.Model.NetworkAdapter> adapters = new List<LE.Model.NetworkAdapter>();
             System.Net.NetworkInformation.IPGlobalProperties computerProperties = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties();

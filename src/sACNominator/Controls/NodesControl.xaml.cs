@@ -18,7 +18,7 @@ namespace sACNominator.Controls
         /// a burst of events within one second rebuilds the list once, on the UI thread.
         /// </summary>
         long m_nodeChangeVersion;
-        long m_nodeChangeHandledversion;
+        long m_nodeChangeHandledVersion;
 
         DispatcherTimer m_updateNodesTimer = new DispatcherTimer();
 
@@ -137,9 +137,9 @@ namespace sACNominator.Controls
 
         void m_updateNodesTimer_Tick(object sender, EventArgs e)
         {
-            if (m_nodeChangeVersion != m_nodeChangeHandledversion)
+            if (m_nodeChangeVersion != m_nodeChangeHandledVersion)
             {
-                m_nodeChangeHandledversion = m_nodeChangeVersion;
+                m_nodeChangeHandledVersion = m_nodeChangeVersion;
                 populate();
             }
         }

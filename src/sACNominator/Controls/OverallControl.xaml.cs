@@ -198,8 +198,8 @@ namespace sACNominator.Controls
         {
             if (m_curUniverseStats == null) return;
             // The highlighted channel picks which channel's history is shown.
-            int hightlightedIndex = universeDMXDataControl.SelectedIndex;
-            historyControl.setHistory(m_curUniverseStats.histories[hightlightedIndex], hightlightedIndex);
+            int highlightedIndex = universeDMXDataControl.SelectedIndex;
+            historyControl.setHistory(m_curUniverseStats.histories[highlightedIndex], highlightedIndex);
         }
 
         private void m_slowUpdateTimer_Tick(object sender, EventArgs e)
