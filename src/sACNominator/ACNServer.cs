@@ -528,11 +528,10 @@ namespace sACNominator
             {
                 try
                 {
-                    var receiveEndPoint = (EndPoint)s_receiveEndPoint;
                     // Read on every pass because closeSocket can null the field. A null here
                     // surfaces as an exception that the handlers below catch.
                     var socket = this.m_socket;
-                    var receiveResult = await socket.Client.ReceiveFromAsync(receiveBuffer, SocketFlags.None, receiveEndPoint, cancellationToken);
+                    var receiveResult = await socket.Client.ReceiveFromAsync(receiveBuffer, SocketFlags.None, s_receiveEndPoint, cancellationToken);
                     this.onDataReceived(receiveBuffer, receiveResult.ReceivedBytes, (IPEndPoint)receiveResult.RemoteEndPoint);
                     this.Status.clearError();
                 }

@@ -230,8 +230,7 @@ namespace sACNominator.Controls
         private void m_updateTimer_Tick(object sender, EventArgs e)
         {
             // Toggle merge mode based on HTP checkbox if available
-            MergeMode mode = (UniverseDetails != null && UniverseDetails.IsHtpSelected) ? MergeMode.Htp : MergeMode.Ltp;
-            m_server.CurrentMergeMode = mode;
+            m_server.CurrentMergeMode = (UniverseDetails != null && UniverseDetails.IsHtpSelected) ? MergeMode.Htp : MergeMode.Ltp;
             m_server.updateMergedUniverseStats();
             universeDMXDataControl.update(m_curUniverseStats);
             historyControl.update();

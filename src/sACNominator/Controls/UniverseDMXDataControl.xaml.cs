@@ -89,9 +89,7 @@ namespace sACNominator.Controls
             {
                 // A null stats blanks all 512 channels to zero instead of leaving stale levels; a
                 // non-null stats must hold at least 512 data bytes.
-                byte data = stats == null ? (byte)0 : stats.data[i];
-                int value = data;
-                m_controls[i].Value = value;
+                m_controls[i].Value = stats == null ? 0 : stats.data[i];
             }
         }
         private void control_MouseDown(object sender, MouseButtonEventArgs e)
