@@ -68,7 +68,7 @@ namespace sACNominator
         private UdpClient m_socket;
         private NetworkAdapter m_networkAdapter;
         private IPAddress m_networkAdapterIpAddress;
-        private readonly byte[] m_packetDmxBuffer = new byte[512];
+        private readonly byte[] m_packetDmxBuffer = new byte[DMX.DMX_NB_CHANNELS];
         private string m_preferredNetworkAdapterMAC = string.Empty;
         private int m_startingUniverse = 1;
         private IPEndPoint m_lastACNSyncEndPoint;
@@ -104,7 +104,7 @@ namespace sACNominator
                 // Clamped so the whole 16-universe window stays inside 1..63999, giving a highest
                 // start of 63999 - 16 + 1 = 63984. For example, 64000 becomes 63984 and 0 becomes
                 // 1.
-                var startingUniverse = Math.Max(1, Math.Min(63999 - NB_MONITORED_UNIVERSES + 1, value));
+                var startingUniverse = Math.Max(SacnConstants.MinUniverse, Math.Min(SacnConstants.MaxUniverse - NB_MONITORED_UNIVERSES + 1, value));
                 if (this.m_startingUniverse == startingUniverse)
                     return;
 
@@ -337,7 +337,7 @@ namespace sACNominator
                     mergedStats.timestampUtc = activity.timestampUtc;
                 }
 
-                for (var channel = 0; channel < 512; channel++)
+                for (var channel = 0; channel < DMX.DMX_NB_CHANNELS; channel++)
                     if (activity.data[channel] > mergedStats.data[channel])
                         mergedStats.data[channel] = activity.data[channel];
             }
@@ -736,7 +736,7 @@ namespace sACNominator
         {
             // Universe numbers outside 1..63999, or a missing socket or adapter address, are
             // ignored without an error.
-            if (this.m_socket == null || universe < 1 || universe > 63999 || this.m_networkAdapterIpAddress == null)
+            if (this.m_socket == null || universe < SacnConstants.MinUniverse || universe > SacnConstants.MaxUniverse || this.m_networkAdapterIpAddress == null)
                 return;
 
             if (this.m_subscribedUniverses.Contains(universe))
@@ -900,7 +900,7 @@ namespace sACNominator
         {
             // At most 512 slots are recorded, and a short packet only adds history for the slots
             // it carries.
-            var copyLength = Math.Min(512, dmxLength);
+            var copyLength = Math.Min(DMX.DMX_NB_CHANNELS, dmxLength);
             for (var i = 0; i < copyLength; i++)
                 stats.histories[i].addValueToHistory(dmxData[i]);
         }
@@ -974,12 +974,12 @@ namespace sACNominator
                 return false;
 
             var universe = ReadUInt16BigEndian(data, SacnUniverseOffset);
-            if (universe < 1 || universe > 63999)
+            if (universe < SacnConstants.MinUniverse || universe > SacnConstants.MaxUniverse)
                 return false;
 
             var sourceIdBytes = new byte[16];
             Buffer.BlockCopy(data, SacnSourceIdOffset, sourceIdBytes, 0, sourceIdBytes.Length);
-            var dmxLength = Math.Min(512, propertyValueCount - 1);
+            var dmxLength = Math.Min(DMX.DMX_NB_CHANNELS, propertyValueCount - 1);
             // Writes into a single reused buffer. This is safe only because parsing and processing
             // both happen one after the other on the receive task.
             Buffer.BlockCopy(data, SacnDataOffset, this.m_packetDmxBuffer, 0, dmxLength);
@@ -1021,7 +1021,7 @@ namespace sACNominator
                 return false;
 
             var synchronizationAddress = ReadUInt16BigEndian(data, SacnSyncUniverseOffset);
-            if (synchronizationAddress < 1 || synchronizationAddress > 63999)
+            if (synchronizationAddress < SacnConstants.MinUniverse || synchronizationAddress > SacnConstants.MaxUniverse)
                 return false;
 
             packet = new ParsedSacnSyncPacket
@@ -1201,13 +1201,13 @@ namespace sACNominator
 			/// Always 512 bytes. A shorter packet leaves the slots after its length holding earlier
 			/// values.
 			/// </summary>
-			public byte[] data = new byte[512];
-			public DMXHistory[] histories = new DMXHistory[512];
+			public byte[] data = new byte[DMX.DMX_NB_CHANNELS];
+			public DMXHistory[] histories = new DMXHistory[DMX.DMX_NB_CHANNELS];
 
             public UniverseStats(int id)
             {
                 this.id = id;
-                for (var i = 0; i < 512; i++)
+                for (var i = 0; i < DMX.DMX_NB_CHANNELS; i++)
                     this.histories[i] = new();
             }
 

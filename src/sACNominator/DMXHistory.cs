@@ -39,8 +39,8 @@ namespace sACNominator
         #endregion
 
         #region accessors
-        public int Minimum { get { return 0; } }
-        public int Maximum { get { return 255; } }
+        public int Minimum { get { return LE.Model.DMX.DMX_MIN; } }
+        public int Maximum { get { return LE.Model.DMX.DMX_MAX; } }
         public byte[] History { get { return m_history; } }
         public int HistoryFirstIndex { get { return m_historyFirstIndex; } }
         #endregion

@@ -26,7 +26,7 @@ namespace sACNominator.Controls
             InitializeComponent();
             // Always 16 indicators, Ids 0 to 15; the Id doubles as the index into m_controls and
             // into universeActivities.
-            for(int i = 0; i < 16; i++)    
+            for(int i = 0; i < NB_MONITORED_UNIVERSES; i++)    
             {
                 // The activity range is 0 to 5, so LEDControl scales values from that range.
                 LEDControl c = new LEDControl(0, 5);

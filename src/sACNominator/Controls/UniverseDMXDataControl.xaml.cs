@@ -30,10 +30,10 @@ namespace sACNominator.Controls
             InitializeComponent();
 
             //Add LEDControls
-            for (int i = 0; i < 512; ++i)
+            for (int i = 0; i < LE.Model.DMX.DMX_NB_CHANNELS; ++i)
             {
                 // Each channel LED runs over the full 0-255 DMX level range.
-                LEDControl control = new LEDControl(0, 255);
+                LEDControl control = new LEDControl(LE.Model.DMX.DMX_MIN, LE.Model.DMX.DMX_MAX);
                 control.MouseDown += control_MouseDown;
                 control.Id = i;
                 // Channel labels are 1-based (1..512) while Id stays the 0-based index into the
@@ -85,7 +85,7 @@ namespace sACNominator.Controls
         /// <param name="stats">Statistics of the universe as retreived from an ACN Server, holding its DMX data</param>
         public void update(UniverseStats stats)
         {
-            for (int i = 0; i < 512; ++i)
+            for (int i = 0; i < LE.Model.DMX.DMX_NB_CHANNELS; ++i)
             {
                 // A null stats blanks all 512 channels to zero instead of leaving stale levels; a
                 // non-null stats must hold at least 512 data bytes.

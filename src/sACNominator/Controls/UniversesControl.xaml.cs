@@ -33,7 +33,7 @@ namespace sACNominator.Controls
             InitializeComponent();
 
             //Add LEDControls
-            for (int i = 0; i < 16; ++i)
+            for (int i = 0; i < NB_MONITORED_UNIVERSES; ++i)
             {
                 // Activity LEDs use a 0-5 scale that matches the packet-rate bucket computed in
                 // setLEDValueFromStats.

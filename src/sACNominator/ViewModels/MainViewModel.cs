@@ -42,7 +42,7 @@ public class NetworkSessionViewModel : ObservableObject
     {
         // Sixteen fixed slots; their displayed numbers follow StartingUniverse, so
         // UpdateUniverseNumbers must run after they exist.
-        for (int i = 0; i < 16; i++)
+        for (int i = 0; i < SacnConstants.MonitoredUniverseCount; i++)
             Universes.Add(new UniverseSlotViewModel(i));
 
         UpdateUniverseNumbers();
@@ -55,7 +55,7 @@ public class NetworkSessionViewModel : ObservableObject
     /// <summary>
     /// Fixed sACN port; there is no setter, so the UI can show it but never change it.
     /// </summary>
-    public int Port => 5568;
+    public int Port => SacnConstants.SacnPort;
 
     public event Action<NetworkAdapter?>? SelectedAdapterChanged;
 
@@ -71,10 +71,10 @@ public class NetworkSessionViewModel : ObservableObject
             // Keeps the range at 1..63984 so that all sixteen slots stay numbered, e.g. 63984
             // gives slots 63984 to 63999.
             int clamped = value;
-            if (clamped < 1)
-                clamped = 1;
-            else if (clamped > 63984)
-                clamped = 63984;
+            if (clamped < SacnConstants.MinUniverse)
+                clamped = SacnConstants.MinUniverse;
+            else if (clamped > SacnConstants.MaxStartingUniverse)
+                clamped = SacnConstants.MaxStartingUniverse;
 
             // SetProperty returns false when the clamped value equals the current one, so
             // listeners only hear of real changes.
