@@ -104,7 +104,7 @@ namespace sACNominator
                 // Clamped so the whole 16-universe window stays inside 1..63999, giving a highest
                 // start of 63999 - 16 + 1 = 63984. For example, 64000 becomes 63984 and 0 becomes
                 // 1.
-                var startingUniverse = Math.Max(SacnConstants.MinUniverse, Math.Min(SacnConstants.MaxUniverse - NB_MONITORED_UNIVERSES + 1, value));
+                var startingUniverse = Math.Max(SacnConstants.MinUniverse, Math.Min(SacnConstants.MaxStartingUniverse, value));
                 if (this.m_startingUniverse == startingUniverse)
                     return;
 
