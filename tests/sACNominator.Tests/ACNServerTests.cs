@@ -152,8 +152,8 @@ public class ACNServerTests
             Assert.True(server.IsReceivedACNSync);
 
             Assert.True(Sacn.WaitUntil(() => server.ServerNodes.Count == 0, 8000));
-            lock (removed)
-                Assert.Contains(removed, node => node.sourceId == CidA);
+            // The tick raises the removal after it releases the lock that ServerNodes takes.
+            Assert.True(Sacn.WaitUntil(() => { lock (removed) return removed.Any(node => node.sourceId == CidA); }));
         }
         finally
         {
