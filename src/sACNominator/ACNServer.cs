@@ -1058,9 +1058,9 @@ namespace sACNominator
 
         private static bool hasUniverseData(UniverseStats stats)
         {
-            // A timestamp of MinValue means no data has arrived. A universe that its sender has
-            // not refreshed for 4 s drops out, as a silent sender does.
-            return stats != null && stats.timestampUtc != DateTime.MinValue && stats.timestampUtc >= DateTime.UtcNow - SourceTimeout;
+            // A universe that its sender has not refreshed for 4 s drops out, as a silent sender
+            // does. One that never had data keeps its MinValue timestamp, so it is out too.
+            return stats != null && stats.timestampUtc >= DateTime.UtcNow - SourceTimeout;
         }
 
         private void m_updateTimer_Tick(object sender, EventArgs e)
